@@ -327,16 +327,16 @@ public sealed class App : System.Windows.Application
             if (other.Sleeping)
             {
                 var sleepingPair = SeasonalLines.SleepingPair();
-                placed.BeginSocial(other, false, sleepingPair.First, 0);
-                other.Say(sleepingPair.Second, 2.7);
+                placed.BeginSocial(other, false, sleepingPair.Awake, 0);
+                other.Say(sleepingPair.Asleep, 2.7);
                 Save();
                 return true;
             }
             if (SpriteAtlas.Season != 0 && Random.Shared.Next(2) == 0)
             {
                 var pair = SeasonalLines.Pair(Random.Shared);
-                placed.BeginSocial(other, false, pair.First, 0);
-                other.BeginSocial(placed, false, pair.Second, 650);
+                placed.BeginSocial(other, false, pair.Left, 0);
+                other.BeginSocial(placed, false, pair.Right, 650);
                 Save();
                 return true;
             }
@@ -545,6 +545,7 @@ public sealed class App : System.Windows.Application
         if (args is ["--export-icon", var icon]) { AppIcon.Export(icon); return; }
         if (args is ["--motion-preview", var output]) { MotionPreview.Save(output); return; }
         if (args is ["--picker-preview", var preview]) { CharacterPicker.SavePreview(preview); return; }
+        if (args is ["--manager-preview", var managerPreview]) { ManagerWindow.SavePreview(managerPreview); return; }
         if (args is ["--menu-worker-benchmark", var workerBenchmarkPath, var workerOutputPath])
         { NativeMenuHost.Benchmark(workerBenchmarkPath, workerOutputPath); return; }
         if (args is ["--menu-benchmark", var benchmarkPath, var outputPath])
@@ -930,7 +931,7 @@ public sealed class App : System.Windows.Application
         foreach(var icon in Desktop.Icons)
         {
             if(hiddenHere.Contains(icon.Name)) continue;
-            var r=icon.Bounds;
+            var r=icon.Rect;
             r.Inflate(4,4);
             obstacles.Add(r);
         }

@@ -9,6 +9,8 @@ using System.Xml.Linq;
 
 namespace FileNyamNyam;
 
+public enum Motion{Rest,Walk,Ready,Eat,Held,React,Angry,Protect,Surprised,Sleep,Right,Celebrate}
+
 public sealed class CharacterMotion {
  readonly Dictionary<(Motion,int),UIElement>frames=new();
  readonly ScaleTransform mirror=new(1,1);readonly TranslateTransform breath=new();readonly ScaleTransform inhale=new(1,1);

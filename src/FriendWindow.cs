@@ -163,7 +163,7 @@ public sealed class FriendWindow : Window
         if (Sleeping) throw new Exception("Direct wake failed");
     }
 
-    public FriendWindow(Friend model, App app)
+    public FriendWindow(App app, Friend model)
     {
         Model = model;
         this.app = app;
@@ -177,6 +177,7 @@ public sealed class FriendWindow : Window
         Topmost = false;
         ShowInTaskbar = false;
         ResizeMode = ResizeMode.NoResize;
+        AllowDrop = true;
         art = new Viewbox();
         animation = new CharacterMotion(art, model.Character);
         Content = root;
@@ -197,6 +198,7 @@ public sealed class FriendWindow : Window
         mouth.Margin = new Thickness(0, 72, 0, 0);
         label.Margin = new Thickness(0, 72, 0, 0);
         label.Text = Path.GetFileName(model.Folder);
+        DesktopCaption.Apply(label);
         DragEnter += EnterMeal;
         DragOver += OverMeal;
         Drop += Eat;
@@ -563,7 +565,7 @@ public sealed class FriendWindow : Window
         var token = ++socialToken;
         socialUntil = DateTime.UtcNow.AddSeconds(4);
         nextSocial = DateTime.UtcNow.AddSeconds(random.Next(25, 41));
-        socialMotion = quarrel ? Motion.Puppy : Motion.Happy;
+        socialMotion = quarrel ? Motion.Angry : Motion.React;
         destination = null;
         nextTalk = socialUntil.AddSeconds(random.Next(12, 21));
         animation.FaceLeft(other.Model.X < Model.X);
@@ -752,7 +754,7 @@ public sealed class FriendWindow : Window
             !targetDragging && !feedCancelled &&
             ((hoverMeal && dragCanEat) || app.CanFeedDragged(Model)) ? Motion.Ready :
             targetDragging && !dragging ? Motion.Protect :
-            now < reactUntil ? (clickStreak >= 5 ? Motion.Puppy : Motion.Happy) :
+            now < reactUntil ? (clickStreak >= 5 ? Motion.Angry : Motion.React) :
             now < socialUntil ? socialMotion :
             inputPaused || (!app.UpdateParade && now < surprisedUntil) ? Motion.Surprised :
             !targetDragging && !pressed && now >= restUntil && HasSpace ? Motion.Rest :

@@ -60,7 +60,7 @@ public sealed class ManagerWindow:Window{
   Grid.SetRow(options,2);Grid.SetColumnSpan(options,2);
   void addOption(string text,Action action){var button=Button(text,action);button.Margin=new(0,6,7,6);options.Children.Add(button);}
   var auto=new System.Windows.Controls.CheckBox{Content=UiStrings.AutoDownload,IsChecked=app.Settings.AutoDownload,Foreground=Color("#6E5B4C")};auto.Click+=(_,_)=>{app.Settings.AutoDownload=auto.IsChecked==true;app.Save();};
-  var startup=new System.Windows.Controls.CheckBox{Content=UiStrings.StartWithWindows,IsChecked=app.Settings.StartWithWindows,Foreground=Color("#6E5B4C")};
+  var startup=new System.Windows.Controls.CheckBox{Content=UiStrings.StartWithWindows,IsChecked=app.StartupEnabled,Foreground=Color("#6E5B4C")};
   startup.Click+=(_,_)=>{try{app.SetStartup(startup.IsChecked==true);}catch(Exception ex){WpfMessageBox.Show(ex.Message);}};
   options.Children.Add(auto);options.Children.Add(startup);
   addOption(UiStrings.Quit,()=>app.Quit());
@@ -69,6 +69,7 @@ public sealed class ManagerWindow:Window{
   Grid.SetRow(scroll,1);list=new();scroll.Content=list;root.Children.Add(scroll);
   Grid.SetRow(options,2);root.Children.Add(options);Content=root;
   status=Text("",11,"#98796F");Closing+=(_,e)=>{e.Cancel=true;Hide();};IsVisibleChanged+=(_,_)=>{foreach(var row in sleepRows)row.Track(IsVisible);};Closed+=(_,_)=>ClearSleepRows();
+  status.TextWrapping=TextWrapping.Wrap;root.RowDefinitions.Add(new(){Height=GridLength.Auto});Grid.SetRow(status,3);root.Children.Add(status);
  }
  void ClearSleepRows(){foreach(var row in sleepRows)row.Dispose();sleepRows.Clear();}
  internal static void VerifySleepRowSynchronization(FriendWindow pet){
@@ -111,7 +112,7 @@ public sealed class ManagerWindow:Window{
  public void UpdateStatus(){status.Text=app.UpdateParade?"새 버전이 준비됐어요. 트레이에서 업데이트를 설치해 주세요.":app.Status+" · 파일은 친구 폴더로 이동돼요. 코스튬은 할로윈 10/24~31, 크리스마스 12/18~25에 자동으로 입어요.";}
  public static void SavePreview(string output){
   var app=new App{ShutdownMode=ShutdownMode.OnExplicitShutdown};for(int i=0;i<6;i++)app.Settings.Friends.Add(new(){Character=i,Folder="시험폴더"});
-  var window=new ManagerWindow(app);var content=(FrameworkElement)window.Content;window.Content=null;var shot=new Grid{Width=804,Height=750,Background=Color("#FAF8F0"),Resources=window.Resources};shot.Children.Add(content);shot.Measure(new(804,750));shot.Arrange(new(0,0,804,750));shot.UpdateLayout();
+  var window=new ManagerWindow(app);window.Refresh();var content=(FrameworkElement)window.Content;window.Content=null;var shot=new Grid{Width=804,Height=750,Background=Color("#FAF8F0"),Resources=window.Resources};shot.Children.Add(content);shot.Measure(new(804,750));shot.Arrange(new(0,0,804,750));shot.UpdateLayout();
   var bitmap=new System.Windows.Media.Imaging.RenderTargetBitmap(804,750,96,96,PixelFormats.Pbgra32);bitmap.Render(shot);
   var encoder=new System.Windows.Media.Imaging.PngBitmapEncoder();encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));using var file=System.IO.File.Create(output);encoder.Save(file);window.Hide();
  }
