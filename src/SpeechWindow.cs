@@ -19,9 +19,7 @@ public sealed class SpeechWindow : Window
         Background = null;
         ShowInTaskbar = false;
         ShowActivated = false;
-        Focusable = false;
         ResizeMode = ResizeMode.NoResize;
-        WindowStartupLocation = WindowStartupLocation.Manual;
         (bubble.Parent as Panel)?.Children.Remove(bubble);
         bubble.Margin = new Thickness(0);
         Content = bubble;
