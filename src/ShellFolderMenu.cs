@@ -75,8 +75,6 @@ public sealed class ShellFolderMenu : IDisposable
             shown3 = contextMenu as IContextMenu3;
             SetForegroundWindow(source.Handle);
             var command = TrackPopupMenuEx(popup, TPM_RETURNCMD | TPM_RIGHTBUTTON, x, y, source.Handle, 0);
-            shown2 = null;
-            shown3 = null;
             if (command == RestoreCommand) restore();
             else if (command >= FirstCommand)
             {
