@@ -23,7 +23,7 @@ public sealed class FriendWindow : Window
     readonly App app;
     readonly DispatcherTimer timer = new() { Interval = TimeSpan.FromMilliseconds(125) };
     readonly Random random = new();
-    readonly Grid root = new() { Width = 76, Height = 100 };
+    readonly Grid root = new();
     readonly TextBlock label = new()
     {
         FontSize = 10,
@@ -179,7 +179,6 @@ public sealed class FriendWindow : Window
         ResizeMode = ResizeMode.NoResize;
         AllowDrop = true;
         art = new Viewbox();
-        animation = new CharacterMotion(art, model.Character);
         Content = root;
         root.Children.Add(bubble);
         root.Children.Add(art);
@@ -193,6 +192,7 @@ public sealed class FriendWindow : Window
         art.Stretch = Stretch.Fill;
         art.RenderTransformOrigin = new Point(.5, .82);
         art.RenderTransform = new TransformGroup { Children = { rotate, bob } };
+        animation = new CharacterMotion(art, model.Character);
         mouth.HorizontalAlignment = HorizontalAlignment.Center;
         mouth.VerticalAlignment = VerticalAlignment.Top;
         mouth.Margin = new Thickness(0, 72, 0, 0);
@@ -488,6 +488,7 @@ public sealed class FriendWindow : Window
     void CancelMealHover()
     {
         hoverMeal = hoverFriend = dragCanEat = false;
+        mouth.Visibility = Visibility.Collapsed;
         dragGeneration++;
         if (readySpeech)
         {
