@@ -100,7 +100,7 @@ public static class NativeMenuHost
         // The worker must be allowed to take the foreground before it receives the request, or its
         // menu may not get focus. If the write fails, the request is cancelled and the exception
         // rethrown.
-        try { AllowSetForegroundWindow((uint)worker!.Id); await worker.StandardInput.WriteLineAsync(System.Text.Json.JsonSerializer.Serialize(new Request(folder, cursor.X, cursor.Y))); return await task.Task; }
+        try { AllowSetForegroundWindow((uint)worker!.Id); await worker.StandardInput.WriteLineAsync(System.Text.Json.JsonSerializer.Serialize(new Request(folder, cursor.X, cursor.Y))); return (await task.Task) with { Deleted = !Directory.Exists(folder) }; }
         catch { Cancel(); throw; }
     }
 
