@@ -566,7 +566,7 @@ public sealed class App : System.Windows.Application
             // A second invocation is a request for the running background
             // process. Queue it instead of silently exiting.
             Directory.CreateDirectory(Store.Root);
-            File.WriteAllText(Path.Combine(Store.Root, "request.json"),
+            File.WriteAllText(Path.Combine(Store.Root, $"request-{Guid.NewGuid():N}.json"),
                 JsonSerializer.Serialize(args));
             return;
         }
@@ -823,8 +823,8 @@ public sealed class App : System.Windows.Application
     /// </summary>
     private void ReadRequest()
     {
-        string path=Path.Combine(Store.Root,"request.json");
-        if(!File.Exists(path)) return;
+        string? path=Directory.EnumerateFiles(Store.Root,"request*.json").FirstOrDefault();
+        if(path==null) return;
         try
         {
             var args=JsonSerializer.Deserialize<string[]>(File.ReadAllText(path));
@@ -1111,7 +1111,7 @@ public sealed class App : System.Windows.Application
         f.Character=dialog.Selected;
         f.HideIcon=dialog.HideIcon;
         var w=pets.FirstOrDefault(p=>p.Model==f);
-        if(w!=null) w.ChangeCharacter();else await Spawn(f);
+        if(w!=null){w.ChangeCharacter();await Task.Run(()=>Store.SetHidden(f,f.HideIcon&&w.HasSpace&&Desktop.IsDisplayed(w)));RebuildObstacles();}else await Spawn(f);
         Save();manager?.Refresh();
     }
 

@@ -41,7 +41,7 @@ public sealed class ManagerWindow:Window{
  public ManagerWindow(App app){
   this.app=app;Title=UiStrings.Title;Width=804;Height=750;MinWidth=690;MinHeight=560;WindowStartupLocation=WindowStartupLocation.CenterScreen;
   Background=Color("#FAF8F0");
-  var root=new Grid{Margin=new(30)};root.RowDefinitions.Add(new());root.RowDefinitions.Add(new(){Height=new(1,GridUnitType.Star)});root.RowDefinitions.Add(new(){Height=GridLength.Auto});
+  var root=new Grid{Margin=new(30)};root.RowDefinitions.Add(new(){Height=GridLength.Auto});root.RowDefinitions.Add(new(){Height=new(1,GridUnitType.Star)});root.RowDefinitions.Add(new(){Height=GridLength.Auto});
   var header=new DockPanel{Margin=new(0,0,0,18)};
   var heading=new StackPanel();heading.Children.Add(Text(UiStrings.Title,25,"#3E3025",true));heading.Children.Add(Text(UiStrings.SubHeading,12,"#836B55"));
   header.Children.Add(heading);

@@ -266,7 +266,7 @@ public static class NativeMenuHost
         });
         var app=new System.Windows.Application{ShutdownMode=System.Windows.ShutdownMode.OnExplicitShutdown};
         System.Windows.Window? host=null; ShellFolderMenu? menu=null;
-        var menus=new Dictionary<string,ShellFolderMenu>(StringComparer.OrdinalIgnoreCase);
+        var menus=new OrderedDictionary<string,ShellFolderMenu>(StringComparer.OrdinalIgnoreCase);
         app.Startup += (_,_) => { host=new System.Windows.Window{Width=1,Height=1,Left=-32000,Top=-32000,WindowStyle=System.Windows.WindowStyle.None,ShowInTaskbar=false,ShowActivated=false,AllowsTransparency=true,Background=System.Windows.Media.Brushes.Transparent,Opacity=0}; host.Show();
         _ = Task.Run(async () => {
             using var input=new StreamReader(Console.OpenStandardInput());
@@ -282,8 +282,8 @@ public static class NativeMenuHost
                     if (block) { send("blocked"); Thread.Sleep(Timeout.Infinite); }
                     if (!menus.TryGetValue(request.Folder, out menu!))
                     {
-                        // At most six folder menus are cached; the first one in the dictionary is
-                        // disposed to make room.
+                        // At most six folder menus are cached; the oldest one, first in insertion
+                        // order, is disposed to make room.
                         if (menus.Count>=6)
                         {
                             var oldest=menus.First(); oldest.Value.Dispose(); menus.Remove(oldest.Key);
