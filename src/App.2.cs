@@ -1111,7 +1111,7 @@ public sealed class App : System.Windows.Application
         f.Character=dialog.Selected;
         f.HideIcon=dialog.HideIcon;
         var w=pets.FirstOrDefault(p=>p.Model==f);
-        if(w!=null){w.ChangeCharacter();await Task.Run(()=>Store.SetHidden(f,f.HideIcon&&w.HasSpace&&Desktop.IsDisplayed(w)));RebuildObstacles();}else await Spawn(f);
+        if(w!=null){w.ChangeCharacter();bool hidden=f.HideIcon&&w.HasSpace&&Desktop.IsDisplayed(w);await Task.Run(()=>Store.SetHidden(f,hidden));RebuildObstacles();}else await Spawn(f);
         Save();manager?.Refresh();
     }
 
