@@ -83,7 +83,7 @@ public sealed class App : System.Windows.Application
         nextSeasonCheck = DateTime.MinValue; CheckSeason(); Save(); manager?.Refresh();
     }
 
-    public FriendWindow? TrialPet(Friend f) => pets.FirstOrDefault(p => p.Model == f);
+    public FriendWindow? FindPet(Friend f) => pets.FirstOrDefault(p => p.Model == f);
 
     public void SleepAll()
     {
@@ -106,7 +106,7 @@ public sealed class App : System.Windows.Application
     {
         UpdateParade = enabled;
         paradeTimer.Stop();
-        foreach (var p in pets) { p.Wake(); p.ClearTrialSpeech(); }
+        foreach (var p in pets) { p.Wake(); p.ClearParadeSpeech(); }
         if (enabled)
         {
             speaker = line = 0;
@@ -127,8 +127,8 @@ public sealed class App : System.Windows.Application
         if (DateTime.UtcNow < nextLine) return;
         var active = pets.Where(p => p.IsVisible && !p.Busy && !p.BeingDragged).ToArray();
         if (active.Length == 0) return;
-        foreach (var p in pets) p.ClearTrialSpeech();
-        active[speaker++ % active.Length].AnnounceTrial(updateLines[line++ % updateLines.Length], 2.4);
+        foreach (var p in pets) p.ClearParadeSpeech();
+        active[speaker++ % active.Length].Announce(updateLines[line++ % updateLines.Length], 2.4);
         nextLine = DateTime.UtcNow.AddSeconds(active.Length == 1 ? 4.4 : 2.55);
     }
 

@@ -138,7 +138,7 @@ public sealed class FriendWindow : Window
         if (random.Next(10) == 0) GoToSleep();
     }
 
-    public void AnnounceTrial(string line, double seconds)
+    public void Announce(string line, double seconds)
     {
         announcing = true;
         // The flag lets Say run during the update parade. The finally block clears it even if Say
@@ -147,9 +147,9 @@ public sealed class FriendWindow : Window
         finally { announcing = false; }
     }
 
-    public void ClearTrialSpeech() { speechGeneration++; readySpeech = false; HideBubble(); }
+    public void ClearParadeSpeech() { speechGeneration++; readySpeech = false; HideBubble(); }
 
-    internal void VerifyTrialSleep()
+    internal void VerifySleep()
     {
         GoToSleep();
         if (!Sleeping) throw new Exception("Manual sleep failed");

@@ -94,7 +94,7 @@ public sealed class ManagerWindow:Window{
   pet.Wake();
  }
  public void Refresh(){foreach(Button b in seasons.Children)b.Background=Color(app.Settings.BasicAppearance?"#DCE5CA":"#F2F2E9");ClearSleepRows();list.Children.Clear();foreach(var friend in app.Settings.Friends.ToArray()){
-  var pet=app.TrialPet(friend);
+  var pet=app.FindPet(friend);
   var card=new DockPanel();var border=new Border{Child=card,Padding=new(14,9,12,9),Margin=new(0,0,8,8),CornerRadius=new(12),Background=Color("#F0F1E7")};
   list.Children.Add(border);
   var art=CharacterArt.Create(friend.Character,38);art.Margin=new(0,0,14,0);DockPanel.SetDock(art,Dock.Left);card.Children.Add(art);

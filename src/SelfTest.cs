@@ -294,7 +294,7 @@ public static class SelfTest
             app.VerifyObstacleIndex(friend);
             friend.VerifyInteractionReset();
             friend.VerifyPauseCue();
-            friend.VerifyTrialSleep();
+            friend.VerifySleep();
             ManagerWindow.VerifySleepRowSynchronization(friend);
             friend.Close();
             // The expected values are the season numbers: 0 normal, 1 Halloween, 2 Christmas.
