@@ -79,34 +79,34 @@ internal static class SettingsWriterTests
         writer.Queue(settings);
         settings.UpdateFeed = "third";
         writer.Queue(settings);
-        SelfTest.Fail(clock.ElapsedMilliseconds < 500, "settings save blocked the UI thread on a slow disk");
+        SelfTest.Expect(clock.ElapsedMilliseconds < 500, "settings save blocked the UI thread on a slow disk");
         // The live settings change after the last Queue; the snapshot must not.
         settings.UpdateFeed = "live edit";
         disk.Set();
         writer.FlushAsync().GetAwaiter().GetResult();
-        SelfTest.Fail(File.ReadAllText(file).Contains("\"third\""), "settings snapshot was not immutable");
-        SelfTest.Fail(writes.Count <= 2 && !writes.Any(json => json.Contains("\"second\"")),
+        SelfTest.Expect(File.ReadAllText(file).Contains("\"third\""), "settings snapshot was not immutable");
+        SelfTest.Expect(writes.Count <= 2 && !writes.Any(json => json.Contains("\"second\"")),
             "queued settings snapshots were not coalesced");
         var count = writes.Count;
         settings.UpdateFeed = "third";
         writer.Queue(settings);
         writer.FlushAsync().GetAwaiter().GetResult();
-        SelfTest.Fail(writes.Count == count, "unchanged settings were written again");
+        SelfTest.Expect(writes.Count == count, "unchanged settings were written again");
         settings.UpdateFeed = "fourth";
         writer.Queue(settings);
         writer.FlushAsync().GetAwaiter().GetResult();
-        SelfTest.Fail(File.ReadAllText(file).Contains("\"fourth\"") && File.ReadAllText(file + ".bak").Contains("\"third\""),
+        SelfTest.Expect(File.ReadAllText(file).Contains("\"fourth\"") && File.ReadAllText(file + ".bak").Contains("\"third\""),
             "atomic settings write kept no backup");
         failing = true;
         settings.UpdateFeed = "fifth";
         writer.Queue(settings);
         var deadline = DateTime.UtcNow.AddSeconds(5);
         while (Volatile.Read(ref failures) == 0 && DateTime.UtcNow < deadline) Thread.Sleep(10);
-        SelfTest.Fail(failures > 0, "failed settings write was not reported");
+        SelfTest.Expect(failures > 0, "failed settings write was not reported");
         try { writer.FlushAsync().GetAwaiter().GetResult(); throw new Exception("failed settings flush did not throw"); }
         catch (IOException) { }
         failing = false;
         writer.FlushAsync().GetAwaiter().GetResult();
-        SelfTest.Fail(File.ReadAllText(file).Contains("\"fifth\""), "failed settings write was not retried by flush");
+        SelfTest.Expect(File.ReadAllText(file).Contains("\"fifth\""), "failed settings write was not retried by flush");
     }
 }
