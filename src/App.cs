@@ -54,23 +54,23 @@ public sealed class App : System.Windows.Application
     public bool UpdateParade { get; private set; }
 
     /// <summary>
-    /// Season 1 runs from October 24 to the end of October. Season 2 runs from December 18 to 25
-    /// inclusive. All other dates give 0.
+    /// Halloween runs from October 24 to the end of October. Christmas runs from December 18 to 25
+    /// inclusive. All other dates give Normal.
     /// </summary>
     public static int SeasonFor(DateTime date) =>
-        date.Month == 10 && date.Day >= 24 ? 1 :
-        date.Month == 12 && date.Day is >= 18 and <= 25 ? 2 :
-        0;
+        date.Month == 10 && date.Day >= 24 ? Season.Halloween :
+        date.Month == 12 && date.Day is >= 18 and <= 25 ? Season.Christmas :
+        Season.Normal;
 
     /// <summary>
     /// This runs at most once a minute, using UtcNow for the throttle and local time for the
-    /// season. Basic appearance forces season 0.
+    /// season. Basic appearance forces the normal season.
     /// </summary>
     public void CheckSeason()
     {
         if (DateTime.UtcNow < nextSeasonCheck) return;
         nextSeasonCheck = DateTime.UtcNow.AddMinutes(1);
-        var season = Settings.BasicAppearance ? 0 : SeasonFor(DateTime.Now);
+        var season = Settings.BasicAppearance ? Season.Normal : SeasonFor(DateTime.Now);
         if (SpriteAtlas.Season == season) return;
         SpriteAtlas.SelectSeason(season);
         foreach (var p in pets) p.ChangeCharacter();
@@ -332,7 +332,7 @@ public sealed class App : System.Windows.Application
                 Save();
                 return true;
             }
-            if (SpriteAtlas.Season != 0 && Random.Shared.Next(2) == 0)
+            if (SpriteAtlas.Season != Season.Normal && Random.Shared.Next(2) == 0)
             {
                 var pair = SeasonalLines.Pair(Random.Shared);
                 placed.BeginSocial(other, false, pair.Left, 0);
@@ -378,7 +378,7 @@ public sealed class App : System.Windows.Application
                 2 => ("여긴 내 자리야!", "흥! 먼저 왔거든?"),
                 _ => ("간식 나눠줘!", "한 입만이야!")
             };
-            bool seasonal = SpriteAtlas.Season != 0 && Random.Shared.Next(2) == 0;
+            bool seasonal = SpriteAtlas.Season != Season.Normal && Random.Shared.Next(2) == 0;
             if (seasonal) (line1, line2) = SeasonalLines.Pair(Random.Shared);
             // Only the non-seasonal "my spot" pair (type 2) is played as a push.
             a.BeginSocial(b, !seasonal && type == 2, line1, 0);
