@@ -74,7 +74,7 @@ public sealed class CharacterMotion {
     if(state==Motion.Held)e.SetAttributeValue("d","M27 52q3-5 6 0");
    }
    if(e.Name.LocalName=="circle"&&e.Attribute("cy")?.Value=="43"){
-    if(state==Motion.Eat||(state==0&&frame==5)){
+    if(state==Motion.Eat||(state==Motion.Rest&&frame==5)){
      string x=e.Attribute("cx")!.Value;e.ReplaceWith(Path($"M{int.Parse(x)-2} {(state==Motion.Eat&&frame<3?35:43)}q2-2 4 0"));
     }
    }
@@ -89,7 +89,7 @@ public sealed class CharacterMotion {
     if(d.StartsWith("M16 28Q"))e.SetAttributeValue("d",facing>0?"M16 28Q0 21 4 43Q10 51 18 41M44 28Q60 34 56 53Q47 59 42 41":facing<0?"M16 28Q0 34 4 53Q13 59 18 41M44 28Q60 21 56 43Q50 51 42 41":d);
    }
   }
-  if(state==Motion.Walk||state==Motion.Held)if(state==Motion.Held)svg.Add(Path(""));
+  if(state==Motion.Held)svg.Add(Path(""));
  }
  internal static XElement Path(string d,string fill=null)=>new("path",new XAttribute("d",d),new XAttribute("fill",fill??"none"));
 }
