@@ -99,7 +99,7 @@ namespace FileNyamNyam
         }
         public static void StopInputWatching()
         {
-            if (mouseHook != 0) UnhookWinEventMouse(mouseHook);
+            if (mouseHook != 0) UnhookWindowsHookEx(mouseHook);
             mouseHook = 0;
         }
         static nint changeHook;
@@ -375,7 +375,7 @@ namespace FileNyamNyam
         [DllImport("kernel32.dll")] static extern nint GetModuleHandle(string? name);
         [DllImport("user32.dll")] static extern nint WindowFromPoint(NativePoint point);
         [DllImport("user32.dll")] static extern nint GetAncestor(nint window, uint flags);
-        [DllImport("user32.dll", EntryPoint = "UnhookWindowsHookEx")] private static extern bool UnhookWinEventMouse(nint hook);
+        [DllImport("user32.dll")] private static extern bool UnhookWindowsHookEx(nint hook);
         struct NativeRect { public int Left, Top, Right, Bottom; }
         delegate void WinEventProc(nint hook, uint evt, nint hwnd, int obj, int child, uint thread, uint time);
         [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(nint hwnd, out uint process);
