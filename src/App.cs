@@ -25,7 +25,7 @@ public sealed class App : System.Windows.Application
 {
     public Preferences Settings { get; private set; } = new();
     public string Status { get; private set; } = "준비 중";
-    public FileMeals Meals { get; } = new(null!);
+    public FileMeals Meals { get; } = new();
     private string[] dragFiles = [];
     private readonly List<FriendWindow> pets = [];
     private readonly List<Rect> obstacles = [];
@@ -444,7 +444,7 @@ public sealed class App : System.Windows.Application
             IndexObstacles();
             for (int i = 0; i < 10000; i++)
             {
-                var bounds = new Rect(random.Next(-600, 1600), random.Next(-600, 1600), 54, 74);
+                var bounds = new Rect(new Point(random.Next(-600, 1600), random.Next(-600, 1600)), FriendWindow.CollisionSize);
                 if (IsFree(pet, bounds, area) != Navigation.IsFree(bounds, obstacles, area))
                     throw new InvalidOperationException("Spatial collision index mismatch");
             }
@@ -724,14 +724,14 @@ public sealed class App : System.Windows.Application
                 { Interlocked.Exchange(ref iconNoticePending, 0);
                   iconChanges.Stop(); iconChanges.Start(); });
         };
-        var tm=new System.Windows.Forms.ContextMenuStrip();
-        tm.Items.Add("책상친구들 관리",null,(_,_)=>ShowManager());
+        var trayMenu=new System.Windows.Forms.ContextMenuStrip();
+        trayMenu.Items.Add("책상친구들 관리",null,(_,_)=>ShowManager());
         updateMenu = new($"업데이트 확인 · v{typeof(App).Assembly.GetName().Version!.ToString(3)}");
         updateMenu.Click += async (_, _) => await CheckUpdates(true);
-        tm.Items.Add(updateMenu);
-        tm.Items.Add("먹이 되돌리기",null,(_,_)=>Undo());
-        tm.Items.Add("종료",null,(_,_)=>Quit());
-        tray.ContextMenuStrip=tm; tray.DoubleClick += (_, _) => ShowManager();
+        trayMenu.Items.Add(updateMenu);
+        trayMenu.Items.Add("먹이 되돌리기",null,(_,_)=>Undo());
+        trayMenu.Items.Add("종료",null,(_,_)=>Quit());
+        tray.ContextMenuStrip=trayMenu; tray.DoubleClick += (_, _) => ShowManager();
         tray.BalloonTipClicked += async (_, _) => { if (applyReadyUpdate is not null) await CheckUpdates(true); };
         await RefreshDesktop();
         foreach(var f in Settings.Friends)
