@@ -92,7 +92,6 @@ public static class CharacterArt
             var lift = new[] { 0, -3, -2, -1, 0, 0 }[frame];
             canvas.RenderTransform = new TranslateTransform(0, lift);
         }
-        var viewbox = new Viewbox { Width = size, Height = size * 74 / 60, Child = canvas, Stretch = Stretch.Uniform };
-        return viewbox;
+        return new Viewbox { Width = size, Height = size * 74 / 60, Child = canvas, Stretch = Stretch.Uniform };
     }
 }

@@ -828,20 +828,20 @@ public sealed class FriendWindow : Window
             destination = position + heading * random.Next(160, 321);
         }
 
-        var delta2 = destination.Value - position;
-        if (delta2.Length < .01) return;
-        delta2.Normalize();
+        var direction = destination.Value - position;
+        if (direction.Length < .01) return;
+        direction.Normalize();
         // 39 px per second scaled by the capped frame time. For example, 0.125 s caps to 0.05 s
         // and gives 1.95 px.
         var step = 39 * delta * (app.UpdateParade ? 2 : 1);
-        if (TryPlace(position + delta2 * step)) { heading = delta2; return; }
+        if (TryPlace(position + direction * step)) { heading = direction; return; }
         // Side-steps are tried from narrowest to widest, alternating sides, ending with a full
         // reversal. The first free one also gets a fresh target in that direction.
         foreach (var angle in new[] { .35, -.35, .7, -.7, 1.1, -1.1,
                                       1.57, -1.57,
                                       2.1, -2.1, Math.PI })
         {
-            var candidate = Turn(delta2, angle);
+            var candidate = Turn(direction, angle);
             if (!TryPlace(position + candidate * step)) continue;
             heading = candidate;
             destination = position + candidate * random.Next(160, 321);

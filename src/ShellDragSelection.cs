@@ -61,9 +61,9 @@ public static class ShellDragSelection
                 }
                 if (match == null)
                 {
-                    int by = 0;
+                    int hwnd = 0;
                     object location = 0, root = 0;
-                    match = windows.FindWindowSW(ref location, ref root, 8, out by, 1);
+                    match = windows.FindWindowSW(ref location, ref root, 8, out hwnd, 1);
                     if (match != null) Keep(match);
                 }
                 if (match == null) { completion.TrySetResult([]); return; }
